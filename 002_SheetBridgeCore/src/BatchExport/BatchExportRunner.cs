@@ -251,7 +251,7 @@ namespace SheetBridge.Core.BatchExport
         /// Quotes a field that holds a comma, quote or line break, and doubles inner quotes, so
         /// a,"b becomes "a,""b". The value must not be null.
         /// </summary>
-        private static string CsvEscape(string value)
+        internal static string CsvEscape(string value)
         {
             if (value.Contains(',') || value.Contains('"') || value.Contains('\n') || value.Contains('\r'))
             {

@@ -3,10 +3,7 @@ using System;
 
 namespace Autodesk.Revit.Attributes;
 
-public enum TransactionMode
-{
-    Manual
-}
+public enum TransactionMode { Manual }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class TransactionAttribute(TransactionMode mode) : Attribute

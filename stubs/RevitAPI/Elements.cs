@@ -21,10 +21,7 @@ public enum BuiltInCategory
     OST_TitleBlocks
 }
 
-public enum BuiltInParameter
-{
-    SHEET_CURRENT_REVISION_ID
-}
+public enum BuiltInParameter { SHEET_CURRENT_REVISION_ID }
 
 public sealed class ElementId(long value) : IEquatable<ElementId>
 {
@@ -48,12 +45,7 @@ public sealed class Category(BuiltInCategory builtInCategory, string? name = nul
     public string Name { get; } = name ?? Regex.Replace(builtInCategory.ToString()[4..], "(?<=[a-z])(?=[A-Z])", " ");
 }
 
-public class XYZ(double x, double y, double z)
-{
-    public double X { get; } = x;
-    public double Y { get; } = y;
-    public double Z { get; } = z;
-}
+public sealed record XYZ(double X, double Y, double Z);
 
 public class BoundingBoxXYZ
 {

@@ -6,14 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace Autodesk.Revit.DB;
 
-public enum StorageType
-{
-    None,
-    Integer,
-    Double,
-    String,
-    ElementId
-}
+public enum StorageType { None, Integer, Double, String, ElementId }
 
 public sealed class Definition
 {
@@ -63,45 +56,33 @@ public sealed class Parameter
     public int AsInteger() => StorageType == StorageType.Integer ? Integer : 0;
     public double AsDouble() => StorageType == StorageType.Double ? Double : 0;
 
-    public string? AsValueString()
+    public string? AsValueString() => StorageType switch
     {
-        switch (StorageType)
-        {
-            case StorageType.String:
-                return Text;
-            case StorageType.Integer:
-                return Definition.GetDataType() == SpecTypeId.Boolean.YesNo
-                    ? (Integer == 0 ? "No" : "Yes")
-                    : Integer.ToString(CultureInfo.InvariantCulture);
-            case StorageType.Double:
-                var number = Math.Round(UnitUtils.ConvertFromInternalUnits(Double, _unit), 4)
-                    .ToString("0.####", CultureInfo.InvariantCulture);
-                var symbol = UnitUtils.SymbolOf(_unit);
-                return symbol.Length == 0 ? number : symbol == "°" ? number + symbol : number + " " + symbol;
-            case StorageType.ElementId:
-                return Id.ToString();
-            default:
-                return null;
-        }
-    }
+        StorageType.String => Text,
+        StorageType.Integer when Definition.GetDataType() == SpecTypeId.Boolean.YesNo => Integer == 0 ? "No" : "Yes",
+        StorageType.Integer => Integer.ToString(CultureInfo.InvariantCulture),
+        StorageType.Double => FormatDouble(),
+        StorageType.ElementId => Id.ToString(),
+        _ => null
+    };
 
     public bool Set(string value)
     {
-        if (IsReadOnly || StorageType != StorageType.String) return false;
+        if (!CanSet(StorageType.String)) return false;
         Text = value;
         return true;
     }
 
     public bool Set(int value)
     {
-        if (IsReadOnly || StorageType != StorageType.Integer) return false;
+        if (!CanSet(StorageType.Integer)) return false;
         Integer = value;
         return true;
     }
 
     public bool Set(double value)
     {
-        if (IsReadOnly || StorageType != StorageType.Double) return false;
+        if (!CanSet(StorageType.Double)) return false;
         Double = value;
         return true;
     }
@@ -130,6 +111,15 @@ public sealed class Parameter
             default:
                 return false;
         }
+    }
+
+    private bool CanSet(StorageType storageType) => !IsReadOnly && StorageType == storageType;
+
+    private string FormatDouble()
+    {
+        var number = Math.Round(UnitUtils.ConvertFromInternalUnits(Double, _unit), 4).ToString("0.####", CultureInfo.InvariantCulture);
+        var symbol = UnitUtils.SymbolOf(_unit);
+        return symbol.Length == 0 ? number : symbol == "°" ? number + symbol : number + " " + symbol;
     }
 }
 
@@ -185,19 +175,21 @@ public static class UnitTypeId
 
 public static class UnitUtils
 {
-    // Unit, what it measures (null: nothing), display units per internal unit, label, symbol, accepted suffixes.
-    private static readonly (ForgeTypeId Unit, ForgeTypeId? Spec, double PerInternal, string Label, string Symbol, string[] Suffixes)[] Units =
+    private sealed record Unit(ForgeTypeId Id, ForgeTypeId? Spec, double PerInternal, string Label, string Symbol, params string[] Suffixes);
+
+    // Each unit: what it measures (null: nothing), display units per internal unit, label, symbol, typed suffixes.
+    private static readonly Unit[] Units =
     [
-        (UnitTypeId.Millimeters, SpecTypeId.Length, 304.8, "Millimeters", "mm", ["mm"]),
-        (UnitTypeId.Centimeters, SpecTypeId.Length, 30.48, "Centimeters", "cm", ["cm"]),
-        (UnitTypeId.Meters, SpecTypeId.Length, 0.3048, "Meters", "m", ["m"]),
-        (UnitTypeId.Feet, SpecTypeId.Length, 1.0, "Feet", "ft", ["ft", "'"]),
-        (UnitTypeId.Inches, SpecTypeId.Length, 12.0, "Inches", "in", ["in", "\""]),
-        (UnitTypeId.SquareMeters, SpecTypeId.Area, 0.09290304, "Square Meters", "m²", ["m²", "m2"]),
-        (UnitTypeId.SquareFeet, SpecTypeId.Area, 1.0, "Square Feet", "ft²", ["ft²", "ft2"]),
-        (UnitTypeId.Degrees, SpecTypeId.Angle, 180.0 / Math.PI, "Degrees", "°", ["°", "deg"]),
-        (UnitTypeId.Radians, SpecTypeId.Angle, 1.0, "Radians", "rad", ["rad"]),
-        (UnitTypeId.General, null, 1.0, "General", "", [])
+        new(UnitTypeId.Millimeters, SpecTypeId.Length, 304.8, "Millimeters", "mm", "mm"),
+        new(UnitTypeId.Centimeters, SpecTypeId.Length, 30.48, "Centimeters", "cm", "cm"),
+        new(UnitTypeId.Meters, SpecTypeId.Length, 0.3048, "Meters", "m", "m"),
+        new(UnitTypeId.Feet, SpecTypeId.Length, 1.0, "Feet", "ft", "ft", "'"),
+        new(UnitTypeId.Inches, SpecTypeId.Length, 12.0, "Inches", "in", "in", "\""),
+        new(UnitTypeId.SquareMeters, SpecTypeId.Area, 0.09290304, "Square Meters", "m²", "m²", "m2"),
+        new(UnitTypeId.SquareFeet, SpecTypeId.Area, 1.0, "Square Feet", "ft²", "ft²", "ft2"),
+        new(UnitTypeId.Degrees, SpecTypeId.Angle, 180.0 / Math.PI, "Degrees", "°", "°", "deg"),
+        new(UnitTypeId.Radians, SpecTypeId.Angle, 1.0, "Radians", "rad", "rad"),
+        new(UnitTypeId.General, null, 1.0, "General", "")
     ];
 
     public static bool IsMeasurableSpec(ForgeTypeId spec) =>
@@ -219,14 +211,10 @@ public static class UnitUtils
 
     /// <summary>The unit a typed suffix names, if it measures the given spec; else null.</summary>
     internal static ForgeTypeId? UnitForSuffix(string suffix, ForgeTypeId spec) =>
-        Units.FirstOrDefault(u => u.Spec == spec && u.Suffixes.Contains(suffix, StringComparer.OrdinalIgnoreCase)).Unit;
+        Units.FirstOrDefault(u => u.Spec == spec && u.Suffixes.Contains(suffix, StringComparer.OrdinalIgnoreCase))?.Id;
 
-    private static (ForgeTypeId Unit, ForgeTypeId? Spec, double PerInternal, string Label, string Symbol, string[] Suffixes) Find(ForgeTypeId unit)
-    {
-        foreach (var u in Units)
-            if (u.Unit == unit) return u;
-        throw new ArgumentException($"Unknown unit '{unit}'.", nameof(unit));
-    }
+    private static Unit Find(ForgeTypeId unit) =>
+        Units.FirstOrDefault(u => u.Id == unit) ?? throw new ArgumentException($"Unknown unit '{unit}'.", nameof(unit));
 }
 
 public static class LabelUtils

@@ -3,14 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB;
 
-public enum TransactionStatus
-{
-    NotStarted,
-    Started,
-    Committed,
-    Assimilated,
-    RolledBack
-}
+public enum TransactionStatus { NotStarted, Started, Committed, Assimilated, RolledBack }
 
 /// <summary>
 /// What Transaction, TransactionGroup and SubTransaction share: they only record their state (model
@@ -60,7 +53,6 @@ public sealed class Transaction(Document document, string name) : TransactionBas
 public sealed class TransactionGroup(Document document, string name) : TransactionBase(document, name)
 {
     public TransactionStatus Assimilate() => End(TransactionStatus.Assimilated);
-    public TransactionStatus Commit() => End(TransactionStatus.Committed);
 }
 
 public sealed class SubTransaction(Document document) : TransactionBase(document, string.Empty)

@@ -83,12 +83,7 @@ public class ViewSchedule(BuiltInCategory scheduledCategory) : View
 
 public sealed record ScheduleFieldId(int Value);
 
-public enum ScheduleFieldType
-{
-    Instance,
-    ElementType,
-    Count
-}
+public enum ScheduleFieldType { Instance, ElementType, Count }
 
 public sealed class ScheduleField
 {

@@ -7,12 +7,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI;
 
-public enum Result
-{
-    Succeeded,
-    Failed,
-    Cancelled
-}
+public enum Result { Succeeded, Failed, Cancelled }
 
 public interface IExternalApplication
 {

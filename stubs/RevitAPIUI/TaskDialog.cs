@@ -5,25 +5,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.UI;
 
-public enum TaskDialogResult
-{
-    None,
-    Ok,
-    Cancel,
-    Close,
-    CommandLink1,
-    CommandLink2,
-    CommandLink3,
-    CommandLink4
-}
+public enum TaskDialogResult { None, Ok, Cancel, Close, CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
 
-public enum TaskDialogCommandLinkId
-{
-    CommandLink1,
-    CommandLink2,
-    CommandLink3,
-    CommandLink4
-}
+public enum TaskDialogCommandLinkId { CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
 
 [Flags]
 public enum TaskDialogCommonButtons

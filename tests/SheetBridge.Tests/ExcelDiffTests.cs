@@ -75,6 +75,11 @@ public class ExcelDiffTests
             engine.ComputeDiff(typeEdit, Live, "guid-a", new ExcelDiffOptions(), Unlimited).Changes.Single().Status);
         Assert.Equal(DiffCellStatus.Changed,
             engine.ComputeDiff(typeEdit, Live, "guid-a", new ExcelDiffOptions { AllowTypeParameterWrites = true }, Unlimited).Changes.Single().Status);
+
+        // Minus zero feet six inches is -152.4 mm, not the live +152.4 mm.
+        var sixInches = new[] { new ModelElementSnapshot { ElementId = 100, Parameters = new(StringComparer.OrdinalIgnoreCase) { ["Height"] = "152.4" } } };
+        Assert.Equal(DiffCellStatus.Changed,
+            engine.ComputeDiff(Workbook(Row(2, "100", ("Height", "-0'-6\""))), sixInches, "guid-a", new ExcelDiffOptions(), Unlimited).Changes.Single().Status);
     }
 
     [Fact]

@@ -34,7 +34,7 @@ namespace SheetBridge.Core.BatchExport
             }
 
             ws.SheetView.FreezeRows(1);
-            ws.Columns().AdjustToContents(8, 60);
+            ws.Columns().AdjustToContents(8.0, 60.0);
             wb.SaveAs(filePath);
         }
 

@@ -216,7 +216,7 @@ namespace SheetBridge.Core.ExcelSync
 
             ws.SheetView.FreezeRows(1);
             // Column widths are fitted to content but kept between 8 and 50.
-            ws.Columns().AdjustToContents(8, 50);
+            ws.Columns().AdjustToContents(8.0, 50.0);
 
             var meta = wb.Worksheets.Add(MetaSheetName);
             meta.Cell(1, 1).Value = "Key";

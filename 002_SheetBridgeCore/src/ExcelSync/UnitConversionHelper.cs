@@ -135,8 +135,9 @@ namespace SheetBridge.Core.ExcelSync
                     ? double.Parse(feetInches.Groups["in"].Value, CultureInfo.InvariantCulture)
                     : 0.0;
 
-                // The feet sign applies to the inches too, so -5'-6" gives -5.5 ft, not -4.5.
-                internalValue = feetPart >= 0
+                // The feet sign applies to the inches too, so -5'-6" gives -5.5 ft, not -4.5, and
+                // -0'-6" gives -0.5 ft.
+                internalValue = !double.IsNegative(feetPart)
                     ? feetPart + (inchesPart / InchesPerFoot)
                     : feetPart - (inchesPart / InchesPerFoot);
                 return true;

@@ -21,7 +21,7 @@ public enum BuiltInCategory
     OST_TitleBlocks
 }
 
-public enum BuiltInParameter { SHEET_CURRENT_REVISION_ID }
+public enum BuiltInParameter { SHEET_CURRENT_REVISION, SHEET_CURRENT_REVISION_ID }
 
 public sealed class ElementId(long value) : IEquatable<ElementId>
 {

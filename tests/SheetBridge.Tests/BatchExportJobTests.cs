@@ -28,7 +28,8 @@ public class BatchExportJobTests
             var sheet = ViewSheet.Create(doc, titleBlock);
             sheet.SheetNumber = number;
             sheet.Name = name;
-            sheet.SetBuiltInParameter(BuiltInParameter.SHEET_CURRENT_REVISION_ID, sheet.AddTextParameter("Current Revision", "P02"));
+            sheet.SetBuiltInParameter(BuiltInParameter.SHEET_CURRENT_REVISION_ID, sheet.AddElementIdParameter("Current Revision Id", new ElementId(900)));
+            sheet.SetBuiltInParameter(BuiltInParameter.SHEET_CURRENT_REVISION, sheet.AddTextParameter("Current Revision", "P02"));
             if (number != "M301") sheet.PlacedViewIds.Add(new ElementId(5));
         }
 

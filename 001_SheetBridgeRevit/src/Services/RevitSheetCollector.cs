@@ -79,7 +79,7 @@ public sealed class RevitSheetCollector
                 : InferDisciplinePrefix(sheet.SheetNumber);
 
             // A missing or blank current-revision value becomes "0".
-            var revisionId = sheet.get_Parameter(BuiltInParameter.SHEET_CURRENT_REVISION_ID)?.AsString() ?? "0";
+            var revisionId = sheet.get_Parameter(BuiltInParameter.SHEET_CURRENT_REVISION)?.AsString() ?? "0";
             var placedViewCount = 0;
             // Any failure while listing placed views counts as zero rather than dropping the
             // sheet.

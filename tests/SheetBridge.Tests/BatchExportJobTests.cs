@@ -17,13 +17,13 @@ public class BatchExportJobTests
             Name = "A1", FamilyName = "TB", Category = new Category(BuiltInCategory.OST_TitleBlocks),
             SheetWidth = 841 / 304.8, SheetHeight = 594 / 304.8
         });
-        var ansiD = doc.AddElement(new FamilySymbol
+        var b2 = doc.AddElement(new FamilySymbol
         {
-            Name = "ANSI D", FamilyName = "TB", Category = new Category(BuiltInCategory.OST_TitleBlocks),
-            SheetWidth = 22 / 12.0, SheetHeight = 34 / 12.0
+            Name = "B2", FamilyName = "TB", Category = new Category(BuiltInCategory.OST_TitleBlocks),
+            SheetWidth = 500 / 304.8, SheetHeight = 707 / 304.8
         });
 
-        foreach (var (number, name, titleBlock) in new[] { ("A101", "Plan", a1.Id), ("S201", "Frame", ansiD.Id), ("M301", "Ducts", ElementId.InvalidElementId) })
+        foreach (var (number, name, titleBlock) in new[] { ("A101", "Plan", a1.Id), ("S201", "Frame", b2.Id), ("M301", "Ducts", ElementId.InvalidElementId) })
         {
             var sheet = ViewSheet.Create(doc, titleBlock);
             sheet.SheetNumber = number;
@@ -66,7 +66,7 @@ public class BatchExportJobTests
         string a101 = File.ReadAllText(Path.Combine(outDir, "PDF", "P100-A-A101-Plan_RevP02.pdf"));
         Assert.Contains("ISO_A1", a101);
         Assert.Contains("Landscape", a101);
-        Assert.Contains("ANSI_D", File.ReadAllText(Path.Combine(outDir, "PDF", "P100-S-S201-Frame_RevP02.pdf")));
+        Assert.Contains("ISO_B2", File.ReadAllText(Path.Combine(outDir, "PDF", "P100-S-S201-Frame_RevP02.pdf")));
         Assert.Contains("Default", File.ReadAllText(Path.Combine(outDir, "PDF", "P100-M-M301-Ducts_RevP02.pdf")));
         Assert.True(File.Exists(Path.Combine(outDir, "DWG", "P100-M-M301-Ducts_RevP02.dwg")));
         Assert.Contains("Sheet: S201 - Frame", File.ReadAllText(Path.Combine(outDir, "PDF", "Combined-Submission-Set.pdf")));

@@ -50,8 +50,8 @@ public class NamingAndPaperTests
     [Theory]
     [InlineData(841.0, 594.0, StandardPaperSize.A1, SheetOrientation.Landscape, "ISO A1")]
     [InlineData(297.0, 420.0, StandardPaperSize.A3, SheetOrientation.Portrait, "ISO A3")]
-    [InlineData(866.0, 561.0, StandardPaperSize.B3, SheetOrientation.Landscape, "ANSI D")]
-    [InlineData(707.0, 500.0, StandardPaperSize.B7, SheetOrientation.Landscape, "ISO B2")]
+    [InlineData(1003.0, 705.0, StandardPaperSize.B1, SheetOrientation.Landscape, "ISO B1")]
+    [InlineData(500.0, 707.0, StandardPaperSize.B2, SheetOrientation.Portrait, "ISO B2")]
     [InlineData(700.0, 500.0, StandardPaperSize.Custom, SheetOrientation.Landscape, "Custom 700 x 500 mm")]
     [InlineData(0.0, 0.0, StandardPaperSize.Custom, SheetOrientation.Portrait, "No title block")]
     public void Title_block_size_matches_the_closest_standard_paper_within_tolerance(

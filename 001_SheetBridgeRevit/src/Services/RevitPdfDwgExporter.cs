@@ -228,8 +228,8 @@ public sealed class RevitPdfDwgExporter : ISheetExportAdapter, ICombinedPdfExpor
     }
 
     /// <summary>
-    /// Unlisted sizes map to Default, which makes BuildPdfOptions use Auto orientation and skip the
-    /// fixed 100% zoom.
+    /// Unlisted sizes, B0 and B5 to B8 among them, map to Default, which makes BuildPdfOptions use
+    /// Auto orientation and skip the fixed 100% zoom.
     /// </summary>
     private static ExportPaperFormat MapPaperFormat(StandardPaperSize size)
     {
@@ -240,15 +240,10 @@ public sealed class RevitPdfDwgExporter : ISheetExportAdapter, ICombinedPdfExpor
             StandardPaperSize.A2 => ExportPaperFormat.ISO_A2,
             StandardPaperSize.A3 => ExportPaperFormat.ISO_A3,
             StandardPaperSize.A4 => ExportPaperFormat.ISO_A4,
-            StandardPaperSize.B0 => ExportPaperFormat.ANSI_A,
-            StandardPaperSize.B1 => ExportPaperFormat.ANSI_B,
-            StandardPaperSize.B2 => ExportPaperFormat.ANSI_C,
-            StandardPaperSize.B3 => ExportPaperFormat.ANSI_D,
-            StandardPaperSize.B4 => ExportPaperFormat.ANSI_E,
-            StandardPaperSize.B5 => ExportPaperFormat.ISO_B4,
-            StandardPaperSize.B6 => ExportPaperFormat.ISO_B3,
-            StandardPaperSize.B7 => ExportPaperFormat.ISO_B2,
-            StandardPaperSize.B8 => ExportPaperFormat.ISO_B1,
+            StandardPaperSize.B1 => ExportPaperFormat.ISO_B1,
+            StandardPaperSize.B2 => ExportPaperFormat.ISO_B2,
+            StandardPaperSize.B3 => ExportPaperFormat.ISO_B3,
+            StandardPaperSize.B4 => ExportPaperFormat.ISO_B4,
             // Anything else: use the sheet's own size.
             _ => ExportPaperFormat.Default
         };

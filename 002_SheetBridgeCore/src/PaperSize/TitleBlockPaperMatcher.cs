@@ -4,8 +4,8 @@ using System.Globalization;
 namespace SheetBridge.Core.PaperSize
 {
     /// <summary>
-    /// Custom, the default, means no standard size. B0 to B4 stand for ANSI A to E and B5 to B8
-    /// for ISO B4 to B1, as RevitPdfDwgExporter maps them.
+    /// Custom, the default, means no standard size. A0 to A4 and B0 to B8 are the ISO A and B
+    /// sizes.
     /// </summary>
     public enum StandardPaperSize
     {
@@ -54,15 +54,15 @@ namespace SheetBridge.Core.PaperSize
             (StandardPaperSize.A2, "ISO A2", 420.0, 594.0),
             (StandardPaperSize.A3, "ISO A3", 297.0, 420.0),
             (StandardPaperSize.A4, "ISO A4", 210.0, 297.0),
-            (StandardPaperSize.B0, "ANSI A", 215.9, 279.4),
-            (StandardPaperSize.B1, "ANSI B", 279.4, 431.8),
-            (StandardPaperSize.B2, "ANSI C", 431.8, 558.8),
-            (StandardPaperSize.B3, "ANSI D", 558.8, 863.6),
-            (StandardPaperSize.B4, "ANSI E", 863.6, 1117.6),
-            (StandardPaperSize.B5, "ISO B4", 250.0, 353.0),
-            (StandardPaperSize.B6, "ISO B3", 353.0, 500.0),
-            (StandardPaperSize.B7, "ISO B2", 500.0, 707.0),
-            (StandardPaperSize.B8, "ISO B1", 707.0, 1000.0)
+            (StandardPaperSize.B0, "ISO B0", 1000.0, 1414.0),
+            (StandardPaperSize.B1, "ISO B1", 707.0, 1000.0),
+            (StandardPaperSize.B2, "ISO B2", 500.0, 707.0),
+            (StandardPaperSize.B3, "ISO B3", 353.0, 500.0),
+            (StandardPaperSize.B4, "ISO B4", 250.0, 353.0),
+            (StandardPaperSize.B5, "ISO B5", 176.0, 250.0),
+            (StandardPaperSize.B6, "ISO B6", 125.0, 176.0),
+            (StandardPaperSize.B7, "ISO B7", 88.0, 125.0),
+            (StandardPaperSize.B8, "ISO B8", 62.0, 88.0)
         };
 
         /// <summary>

@@ -401,10 +401,10 @@ namespace SheetBridge.Core.ExcelSync
                 var name = ws.Cell(r, 1).GetString().Trim();
                 if (string.IsNullOrEmpty(name)) continue;
 
-                var bk = ws.Cell(r, 2).GetString().Trim();
+                var skStr = ws.Cell(r, 2).GetString().Trim();
                 // An unknown or blank storage kind falls back to String, so the value is still
                 // treated as text.
-                if (!Enum.TryParse(bk, true, out ParameterStorageKind sk)) sk = ParameterStorageKind.String;
+                if (!Enum.TryParse(skStr, true, out ParameterStorageKind sk)) sk = ParameterStorageKind.String;
 
                 var rdStr = ws.Cell(r, 3).GetString().Trim();
                 // Only "true" (any case) or "1" counts as read-only. Anything else, including a
@@ -416,7 +416,7 @@ namespace SheetBridge.Core.ExcelSync
                 if (!Enum.TryParse(sc, true, out ParameterScope pScope)) pScope = ParameterScope.Instance;
 
                 var us = ws.Cell(r, 5).GetString().Trim();
-                var flds = ws.Cell(r, 6).GetString().Trim();
+                var forgeId = ws.Cell(r, 6).GetString().Trim();
 
                 columns.Add(new ScheduleColumnSchema
                 {
@@ -425,7 +425,7 @@ namespace SheetBridge.Core.ExcelSync
                     IsReadOnly = isReadOnly,
                     Scope = pScope,
                     UnitSymbol = us,
-                    ForgeUnitTypeId = flds
+                    ForgeUnitTypeId = forgeId
                 });
             }
 

@@ -26,8 +26,8 @@ public sealed class ExcelExportCommand : IExternalCommand
 
             // 1. Resolve schedules & categories for export selection
             var schedService = new RevitScheduleService();
-            var last = schedService.ListExportTargets(doc);
-            var targetPickerDialog = new ExcelSchedulePickerDialog(last);
+            var targets = schedService.ListExportTargets(doc);
+            var targetPickerDialog = new ExcelSchedulePickerDialog(targets);
 
             if (targetPickerDialog.ShowDialog() != true || targetPickerDialog.SelectedTarget is null)
             {

@@ -107,12 +107,12 @@ public sealed class RevitPdfDwgExporter : ISheetExportAdapter, ICombinedPdfExpor
         Directory.CreateDirectory(scratch);
         try
         {
-            DWGExportOptions dwgOptions = null!;
+            DWGExportOptions? dwgOptions = null;
             if (!string.IsNullOrEmpty(_dwgSetupName))
             {
                 // An unknown setup name falls back to the defaults instead of failing the export.
                 try { dwgOptions = DWGExportOptions.GetPredefinedOptions(_doc, _dwgSetupName); }
-                catch { dwgOptions = null!; }
+                catch { dwgOptions = null; }
             }
             // Reached when no setup was named, when the lookup threw, or when it returned null.
             if (dwgOptions == null)

@@ -538,11 +538,11 @@ public sealed class RevitScheduleService
     {
         // Lowercasing makes ranking ignore case. Ranks 0 and 1 need an exact match, and rank 2
         // needs only a substring, so "Rough Width" ranks 2.
-        var trimmed = name.ToLowerInvariant();
-        if (trimmed == "sheet number" || trimmed == "mark" || trimmed == "number") return 0;
-        if (trimmed == "sheet name" || trimmed == "name" || trimmed == "comments") return 1;
-        if (trimmed.Contains("fire") || trimmed.Contains("width") || trimmed.Contains("height") ||
-            trimmed.Contains("revision") || trimmed.Contains("discipline")) return 2;
+        var lower = name.ToLowerInvariant();
+        if (lower == "sheet number" || lower == "mark" || lower == "number") return 0;
+        if (lower == "sheet name" || lower == "name" || lower == "comments") return 1;
+        if (lower.Contains("fire") || lower.Contains("width") || lower.Contains("height") ||
+            lower.Contains("revision") || lower.Contains("discipline")) return 2;
         
         return 10;
     }

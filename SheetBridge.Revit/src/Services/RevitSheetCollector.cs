@@ -79,7 +79,7 @@ public sealed class RevitSheetCollector
                 : InferDisciplinePrefix(sheet.SheetNumber);
 
             // A missing or blank current-revision value becomes "0".
-            var revisionId = sheet.get_Parameter(BuiltInParameter.SHEET_CURRENT_REVISION)?.AsString() ?? "0";
+            var revision = sheet.get_Parameter(BuiltInParameter.SHEET_CURRENT_REVISION)?.AsString() ?? "0";
             var placedViewCount = 0;
             // Any failure while listing placed views counts as zero rather than dropping the
             // sheet.
@@ -90,7 +90,7 @@ public sealed class RevitSheetCollector
                 ElementId = sheet.Id.Value,
                 SheetNumber = sheet.SheetNumber ?? string.Empty,
                 SheetName = sheet.Name ?? string.Empty,
-                Revision = string.IsNullOrWhiteSpace(revisionId) ? "0" : revisionId,
+                Revision = string.IsNullOrWhiteSpace(revision) ? "0" : revision,
                 ProjectNumber = string.IsNullOrWhiteSpace(projectNumber) ? "PRJ" : projectNumber,
                 Discipline = extractedDiscipline,
                 TitleBlockWidthFeet = physW,
